@@ -59,8 +59,8 @@ internal sealed partial class ServerApi : IDisposable
             // that came before it.
             sw.Restart();
             using var home = await _http.GetAsync(server.Base, HttpCompletionOption.ResponseHeadersRead, ct);
-            int c2 = (int)home.StatusCode;
-            return new StatusResult(Classify(c2, strict: false), c2, sw.ElapsedMilliseconds);
+            int homeCode = (int)home.StatusCode;
+            return new StatusResult(Classify(homeCode, strict: false), homeCode, sw.ElapsedMilliseconds);
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
         catch (Exception)
